@@ -32,16 +32,20 @@ var close=new Button{Text="Close",Left=404,Top=278,Width=140,Height=34,FlatStyle
 // The key file counts only after its SHA-256 matches the pinned value, so this check must stay
 // ahead of the signature check. BitConverter gives dashed uppercase hex, so dashes are removed and
 // the comparison ignores case. Any byte change, even line endings, breaks the match.
-using(var sha=System.Security.Cryptography.SHA256.Create()){string actual=BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(key))).Replace("-","");if(!string.Equals(actual,ExpectedReleaseKeySha256,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("Parent release signing key fingerprint mismatch. Nothing was changed.");}
+// The key is read once, so the bytes hashed are the bytes parsed below.
+var keyBytes=File.ReadAllBytes(key);using(var sha=System.Security.Cryptography.SHA256.Create()){string actual=BitConverter.ToString(sha.ComputeHash(keyBytes)).Replace("-","");if(!string.Equals(actual,ExpectedReleaseKeySha256,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("Parent release signing key fingerprint mismatch. Nothing was changed.");}
 // VerifyData checks the exact downloaded script bytes against the signature using SHA-256. On
 // failure nothing has run yet and the work folder is deleted.
-using(var rsa=new System.Security.Cryptography.RSACryptoServiceProvider()){using(var sha256=System.Security.Cryptography.SHA256.Create()){rsa.FromXmlString(File.ReadAllText(key,System.Text.Encoding.ASCII));if(!rsa.VerifyData(File.ReadAllBytes(upgrader),sha256,File.ReadAllBytes(signature)))throw new InvalidOperationException("Upgrade script signature verification failed. Nothing was changed.");} }
+// The script is read through a handle that shares neither writing nor deletion and stays open until
+// PowerShell exits, so the bytes checked are the bytes run.
+using(var heldScript=new FileStream(upgrader,FileMode.Open,FileAccess.Read,FileShare.Read)){using(var rsa=new System.Security.Cryptography.RSACryptoServiceProvider()){using(var sha256=System.Security.Cryptography.SHA256.Create()){rsa.FromXmlString(new StreamReader(new MemoryStream(keyBytes),System.Text.Encoding.ASCII).ReadToEnd());if(!rsa.VerifyData(new BinaryReader(heldScript).ReadBytes((int)heldScript.Length),sha256,File.ReadAllBytes(signature)))throw new InvalidOperationException("Upgrade script signature verification failed. Nothing was changed.");} }
 // The execution policy is bypassed so PowerShell does not block the downloaded script, which by
 // this point has passed the key and signature checks.
 bg.ReportProgress(0,"Upgrade instructions verified. Downloading and verifying the agent package...");var powerShell=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"WindowsPowerShell\\v1.0\\powershell.exe");var info=new System.Diagnostics.ProcessStartInfo{FileName=powerShell,Arguments="-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \""+upgrader+"\" -ParentUrl \""+url+"\"",UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
 // Output lines are streamed to the window, while error lines are kept and shown only if the exit
 // code is non-zero. The no-argument WaitForExit also waits for the asynchronous readers to drain.
 using(var process=new System.Diagnostics.Process()){process.StartInfo=info;var errors=new System.Text.StringBuilder();process.OutputDataReceived+=delegate(object s,System.Diagnostics.DataReceivedEventArgs a){if(a.Data!=null)bg.ReportProgress(0,a.Data);};process.ErrorDataReceived+=delegate(object s,System.Diagnostics.DataReceivedEventArgs a){if(a.Data!=null)errors.AppendLine(a.Data);};process.Start();process.BeginOutputReadLine();process.BeginErrorReadLine();process.WaitForExit();if(process.ExitCode!=0)throw new InvalidOperationException(string.IsNullOrWhiteSpace(errors.ToString())?"The Windows agent upgrade failed; review the output above.":errors.ToString().Trim());}
+}
 // Cleanup errors are swallowed so they cannot replace the real result or exception.
 e.Result="Upgrade completed. The Windows agent service is running.";}finally{try{Directory.Delete(w,true);}catch{}}}
  /// <summary>
