@@ -22,7 +22,7 @@ var close=new Button{Text="Close",Left=404,Top=278,Width=140,Height=34,FlatStyle
  /// Strict UTF-8 decoding throws on invalid bytes. The byte order mark is removed and the text
  /// re-encoded without one before the serializer reads it. Missing members stay null.
  /// </summary>
- static AgentConfig ReadConfig(){string p=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"EvlelixMonitor","agent.json");if(!File.Exists(p))throw new InvalidOperationException("Evlelix Monitor agent is not installed on this server.");string t=File.ReadAllText(p,new System.Text.UTF8Encoding(false,true)).TrimStart('\uFEFF');var b=new System.Text.UTF8Encoding(false).GetBytes(t);using(var s=new MemoryStream(b))return (AgentConfig)new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(AgentConfig)).ReadObject(s);}
+ static AgentConfig ReadConfig(){string p=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"EvlelixMonitor","agent.json");if(!File.Exists(p))throw new InvalidOperationException("Evlelix Monitor agent is not installed on this server.");string t=File.ReadAllText(p,new System.Text.UTF8Encoding(false,true)).TrimStart('\uFEFF');using(var s=new MemoryStream(new System.Text.UTF8Encoding(false).GetBytes(t)))return (AgentConfig)new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(AgentConfig)).ReadObject(s);}
  /// <summary>
  /// The first line-anchored $agentVersion assignment must hold exactly three numeric parts, such as
  /// '2.14.3'.
